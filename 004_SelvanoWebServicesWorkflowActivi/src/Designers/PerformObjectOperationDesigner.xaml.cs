@@ -1,0 +1,11 @@
+using System.Activities.Presentation.View;
+
+namespace Selvano.WebServices.Workflow.ActivityLibrary.Designers {
+	public partial class PerformObjectOperationDesigner {
+		public PerformObjectOperationDesigner() {
+			// InitializeComponent loads the designer's XAML, so the layout and bindings exist only
+			// after this call.
+			InitializeComponent();
+		}
+	}
+}

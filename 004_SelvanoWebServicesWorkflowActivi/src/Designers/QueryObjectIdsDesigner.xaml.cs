@@ -1,0 +1,11 @@
+using System.Activities.Presentation.View;
+
+namespace Selvano.WebServices.Workflow.ActivityLibrary.Designers {
+	public partial class QueryObjectIdsDesigner {
+		public QueryObjectIdsDesigner() {
+			// InitializeComponent loads the designer's XAML, so the layout and bindings exist only
+			// after this call.
+			InitializeComponent();
+		}
+	}
+}
