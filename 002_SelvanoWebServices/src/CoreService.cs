@@ -43,7 +43,7 @@ namespace Selvano.WebServices
                 this.serviceSessionId = OperationContext.Current.SessionId;
         }
 
-        internal string SessionId { get { return this.wasSessionId; } set { this.wasSessionId = value; } }
+        public string SessionId { get { return this.wasSessionId; } set { this.wasSessionId = value; } }
 
         /// <summary>
         /// Release object resources.

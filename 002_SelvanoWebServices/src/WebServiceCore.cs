@@ -5,7 +5,6 @@ using System.Globalization;
 
 using Selvano.WebServices.BaseInterface;
 using Selvano.WebServices.BaseInterface.Objects;
-using Selvano.WebServices.Services;
 using Selvano.Utils;
 using System.Configuration;
 

@@ -2,7 +2,6 @@ using System;
 using Antlr.Runtime;
 using IList 		= System.Collections.IList;
 using ArrayList 	= System.Collections.ArrayList;
-using Stack 		= Antlr.Runtime.Collections.StackList;
 
 using IDictionary	= System.Collections.IDictionary;
 using Hashtable 	= System.Collections.Hashtable;
@@ -125,7 +124,7 @@ namespace  Selvano.WebServices.Query
                         {
                             PushFollow(FOLLOW_expressionList_in_query82);
                             expressionList();
-                            state.followingStackPointer--;
+                            state._fsp--;
                         }
                         break;
 
@@ -179,7 +178,7 @@ namespace  Selvano.WebServices.Query
                     {
                         PushFollow(FOLLOW_expression_in_expressionList103);
                         expression1 = expression();
-                        state.followingStackPointer--;
+                        state._fsp--;
 
                         // A null expression is skipped rather than stored in root.
                         if ((expression1 != null))
@@ -212,7 +211,7 @@ namespace  Selvano.WebServices.Query
                                 Match(input, SEMI, FOLLOW_SEMI_in_expressionList114);
                                 PushFollow(FOLLOW_expressionList_in_expressionList116);
                                 expressionList();
-                                state.followingStackPointer--;
+                                state._fsp--;
                             }
                             break;
 
@@ -268,11 +267,11 @@ namespace  Selvano.WebServices.Query
                         {
                             PushFollow(FOLLOW_assignableSet_in_expression138);
                             lhsSet = assignableSet();
-                            state.followingStackPointer--;
+                            state._fsp--;
 
                             PushFollow(FOLLOW_binaryOperator_in_expression142);
                             binaryOperation = binaryOperator();
-                            state.followingStackPointer--;
+                            state._fsp--;
                         }
                         break;
 
@@ -295,7 +294,7 @@ namespace  Selvano.WebServices.Query
 
                 PushFollow(FOLLOW_varExpression_in_expression154);
                 rhs = varExpression();
-                state.followingStackPointer--;
+                state._fsp--;
 
                 // Rhs is always set, even on the implicit-assignment path, so every returned
                 // operation has a right-hand side.
@@ -491,7 +490,7 @@ namespace  Selvano.WebServices.Query
                         {
                             PushFollow(FOLLOW_assignableSet_in_set287);
                             assignableSet2 = assignableSet();
-                            state.followingStackPointer--;
+                            state._fsp--;
 
                             ret = assignableSet2;
                         }
@@ -501,7 +500,7 @@ namespace  Selvano.WebServices.Query
                             Match(input, LBRACK, FOLLOW_LBRACK_in_set300);
                             PushFollow(FOLLOW_fullIdList_in_set304);
                             fullIdList3 = fullIdList();
-                            state.followingStackPointer--;
+                            state._fsp--;
 
                             Match(input, RBRACK, FOLLOW_RBRACK_in_set306);
 
@@ -544,7 +543,7 @@ namespace  Selvano.WebServices.Query
                     {
                         PushFollow(FOLLOW_fullId_in_fullIdList339);
                         fullId(ret);
-                        state.followingStackPointer--;
+                        state._fsp--;
 
                         while (true)
                         {
@@ -565,7 +564,7 @@ namespace  Selvano.WebServices.Query
 
                             PushFollow(FOLLOW_fullId_in_fullIdList353);
                             fullId(ret);
-                            state.followingStackPointer--;
+                            state._fsp--;
                         }
                     }
                 }
@@ -755,7 +754,7 @@ namespace  Selvano.WebServices.Query
                         {
                             PushFollow(FOLLOW_set_in_varExpression454);
                             set4 = set();
-                            state.followingStackPointer--;
+                            state._fsp--;
 
                             retval.Variable = set4;
 
@@ -773,7 +772,7 @@ namespace  Selvano.WebServices.Query
                                         Match(input, DOT, FOLLOW_DOT_in_varExpression465);
                                         PushFollow(FOLLOW_functionList_in_varExpression467);
                                         functionList(retval);
-                                        state.followingStackPointer--;
+                                        state._fsp--;
                                     }
                                     break;
 
@@ -784,7 +783,7 @@ namespace  Selvano.WebServices.Query
                         {
                             PushFollow(FOLLOW_functionList_in_varExpression476);
                             functionList(retval);
-                            state.followingStackPointer--;
+                            state._fsp--;
 
                             // A chain written without a set works on the default result set.
                             retval.Variable = new ResultSetRef();
@@ -814,7 +813,7 @@ namespace  Selvano.WebServices.Query
             {
                 PushFollow(FOLLOW_function_in_functionList502);
                 function5 = function();
-                state.followingStackPointer--;
+                state._fsp--;
 
                 varExpr.AddFunctionCall(function5);
 
@@ -831,7 +830,7 @@ namespace  Selvano.WebServices.Query
                             Match(input, DOT, FOLLOW_DOT_in_functionList512);
                             PushFollow(FOLLOW_functionList_in_functionList514);
                             functionList(varExpr);
-                            state.followingStackPointer--;
+                            state._fsp--;
                         }
                         break;
 
@@ -864,7 +863,7 @@ namespace  Selvano.WebServices.Query
             {
                 PushFollow(FOLLOW_functionSymbol_in_function534);
                 fnc = functionSymbol();
-                state.followingStackPointer--;
+                state._fsp--;
 
                 // fnc is never null here, because functionSymbol always returns a new object.
                 ret = new FunctionCall((fnc != null) ? input.ToString((IToken)(fnc.Start), (IToken)fnc.Stop) : null);
@@ -882,7 +881,7 @@ namespace  Selvano.WebServices.Query
                         {
                             PushFollow(FOLLOW_parameterList_in_function544);
                             parameterList(ret);
-                            state.followingStackPointer--;
+                            state._fsp--;
                         }
                         break;
 
@@ -919,7 +918,7 @@ namespace  Selvano.WebServices.Query
                         {
                             PushFollow(FOLLOW_parameter_in_parameterList567);
                             parameter(funcCall);
-                            state.followingStackPointer--;
+                            state._fsp--;
 
                             while (true)
                             {
@@ -940,7 +939,7 @@ namespace  Selvano.WebServices.Query
 
                                 PushFollow(FOLLOW_parameter_in_parameterList577);
                                 parameter(funcCall);
-                                state.followingStackPointer--;
+                                state._fsp--;
                             }
                         }
                         break;
@@ -977,12 +976,12 @@ namespace  Selvano.WebServices.Query
             {
                 PushFollow(FOLLOW_parameterSymbol_in_parameter605);
                 pSymbol = parameterSymbol();
-                state.followingStackPointer--;
+                state._fsp--;
 
                 Match(input, ASSIGN, FOLLOW_ASSIGN_in_parameter607);
                 PushFollow(FOLLOW_value_in_parameter611);
                 val = value();
-                state.followingStackPointer--;
+                state._fsp--;
 
 
                 Parameter p = new Parameter((pSymbol != null) ? input.ToString((IToken)(pSymbol.Start), (IToken)pSymbol.Stop) : null, (val != null) ? input.ToString((IToken)(val.Start), (IToken)val.Stop) : null);
@@ -1103,21 +1102,21 @@ namespace  Selvano.WebServices.Query
         /// Used only to carry the Start and Stop tokens, so callers can read the matched source
         /// text.
         /// </summary>
-        public class value_return : ParserRuleReturnScope
+        public class value_return : ParserRuleReturnScope<IToken>
         {
             public value_return()
             {
             }
         }
 
-        public class functionSymbol_return : ParserRuleReturnScope
+        public class functionSymbol_return : ParserRuleReturnScope<IToken>
         {
             public functionSymbol_return()
             {
             }
         }
 
-        public class parameterSymbol_return : ParserRuleReturnScope
+        public class parameterSymbol_return : ParserRuleReturnScope<IToken>
         {
             public parameterSymbol_return()
             {
