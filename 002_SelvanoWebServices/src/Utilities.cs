@@ -266,7 +266,7 @@ namespace Selvano.WebServices
 
             // Each loop handles one part. filename and mimetype are reset so that a part without a
             // filename does not inherit the values of an earlier part.
-            while (b != -1)
+            while (b != -1 && b != (int)'-') // "--" after a boundary closes the last part
             {
                 int matched = 0;
                 filename = null;
