@@ -1,14 +1,18 @@
 using System;
+using System.Configuration;
 using System.IO;
+using System.Reflection;
 using Selvano.WebServices;
 
 namespace Selvano.Tests
 {
     /// <summary>
-    /// Starts the core stand-in once per test run, with its own ini file: users, the portal address and the data folders.
+    /// Starts the service once per test run as the server does, from the installation layout, on the loopback
+    /// addresses of the server's configuration; the core stand-in gets its own ini file with the test users.
     /// </summary>
     public static class Core
     {
+        public static readonly string InstallationDirectory = ConfigurationManager.AppSettings["SELVANOInstallationDirectory"];
         public static readonly string Folder = Path.Combine(Path.GetTempPath(), "selvano-tests-" + Guid.NewGuid().ToString("N"));
 
         /// <summary>A free loopback port for the SMTP listener of the mail tests.</summary>
@@ -16,14 +20,15 @@ namespace Selvano.Tests
 
         static Core()
         {
-            Directory.CreateDirectory(Path.Combine(Folder, "data", "Scripts"));
+            Directory.CreateDirectory(Path.Combine(Folder, "data"));
             File.WriteAllText(Path.Combine(Folder, "selvano.ini"), string.Join("\n",
                 "[Users]", "alice=secret,3", "bob=pw,1", "script=,3",
                 "[WAS Settings]", "PortalUrl=http://localhost/portal",
                 "[SELVANO E-Mail]", "SMTPServer=127.0.0.1", "SMTPServerPort=" + SmtpPort, "ReplyAddress=service@localhost",
-                "[Core]", "LogFile=core.log", "ProgramDataFilePath=program/", "WebServiceDataFilePath=data/"));
+                "[Core]", "LogFile=core.log", "ProgramDataFilePath=data/", "WebServiceDataFilePath=" + InstallationDirectory + "/Data/"));
             Environment.SetEnvironmentVariable("SELVANO_INI", Path.Combine(Folder, "selvano.ini"));
-            WasCoreInterface.Initialize();
+            Assembly.LoadFrom(Path.Combine(InstallationDirectory, "WebServices", "bin", "Selvano.WebServices.Server.exe"))
+                .GetType("Selvano.WebServices.Server.Program").GetMethod("Start").Invoke(null, null);
         }
 
         public static int FreePort()
@@ -33,6 +38,11 @@ namespace Selvano.Tests
             int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        public static string Log
+        {
+            get { return File.ReadAllText(Path.Combine(Folder, "core.log")); }
         }
 
         /// <summary>A new session of alice, the administrator.</summary>

@@ -19,11 +19,6 @@ namespace Selvano.Tests
         private readonly MainService service = new MainService();
         private readonly string session = Core.SignIn();
 
-        public WordReportTests()
-        {
-            Utilities.WordReportManagerInstance = Utilities.WordReportManagerInstance ?? new Manager();
-        }
-
         private static byte[] Docx(params string[] paragraphs)
         {
             var stream = new MemoryStream();
