@@ -396,9 +396,9 @@ namespace Selvano.Reporting.PowerPoint
 						DebugLog("No match");
 					else
 					{
-						// Drops the first five characters and the closing character of the note
+						// Drops "<selvano:" and the closing character of the note
 						// text
-						string tag = inputString.Substring(5, inputString.Length - 6)
+						string tag = inputString.Substring(9, inputString.Length - 10)
 						    ;
 						// Match the handler based on the tag to several, if needed
 						foreach (SlideHandler handler in handlers.Where(handler => handler.Tag == tag))

@@ -27,6 +27,12 @@ namespace Selvano.Tests
                 "[SELVANO E-Mail]", "SMTPServer=127.0.0.1", "SMTPServerPort=" + SmtpPort, "ReplyAddress=service@localhost",
                 "[Core]", "LogFile=core.log", "ProgramDataFilePath=data/", "WebServiceDataFilePath=" + InstallationDirectory + "/Data/"));
             Environment.SetEnvironmentVariable("SELVANO_INI", Path.Combine(Folder, "selvano.ini"));
+            // The server runs from the installation's bin folder, where the extensions find what they reference.
+            AppDomain.CurrentDomain.AssemblyResolve += (sender, e) =>
+            {
+                string file = Path.Combine(InstallationDirectory, "WebServices", "bin", new AssemblyName(e.Name).Name + ".dll");
+                return File.Exists(file) ? Assembly.LoadFrom(file) : null;
+            };
             Assembly.LoadFrom(Path.Combine(InstallationDirectory, "WebServices", "bin", "Selvano.WebServices.Server.exe"))
                 .GetType("Selvano.WebServices.Server.Program").GetMethod("Start").Invoke(null, null);
         }
