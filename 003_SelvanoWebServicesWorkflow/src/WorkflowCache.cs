@@ -21,7 +21,7 @@ namespace Selvano.WebServices.Workflow
             {
                 // Clears any earlier entry for this workflow first, so adding it again replaces it
                 // instead of throwing on a duplicate id.
-                Remove(workflow);
+                Remove(workflow.Id);
                 workflowsById.Add(workflow.Id, workflow);
                 workflowsBySymbol.CollectionAdd(workflow.Symbol, workflow);
                 foreach (String typeId in workflow.BoundToTypes)

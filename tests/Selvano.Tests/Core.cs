@@ -1,7 +1,11 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
+using System.Threading.Tasks;
 using Selvano.WebServices;
 
 namespace Selvano.Tests
@@ -44,6 +48,43 @@ namespace Selvano.Tests
             int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        /// <summary>Takes one mail on the SMTP port of the ini file, as a mail server on loopback would, and gives its text.</summary>
+        public static Task<string> ReceiveMail()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, SmtpPort);
+            listener.Start();
+            return Task.Run(() =>
+            {
+                using (TcpClient connection = listener.AcceptTcpClient())
+                using (var reader = new StreamReader(connection.GetStream()))
+                using (var writer = new StreamWriter(connection.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
+                {
+                    listener.Stop();
+                    var mail = new StringBuilder();
+                    writer.WriteLine("220 localhost");
+                    for (string line; (line = reader.ReadLine()) != null;)
+                    {
+                        string command = line.ToUpperInvariant();
+                        if (command.StartsWith("DATA"))
+                        {
+                            writer.WriteLine("354 go on");
+                            for (string data; (data = reader.ReadLine()) != ".";)
+                                mail.AppendLine(data);
+                            writer.WriteLine("250 queued");
+                        }
+                        else if (command.StartsWith("QUIT"))
+                        {
+                            writer.WriteLine("221 bye");
+                            break;
+                        }
+                        else
+                            writer.WriteLine("250 ok");
+                    }
+                    return mail.ToString();
+                }
+            });
         }
 
         public static string Log

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.ServiceModel;
 using System.Text;
 using System.Threading;
@@ -121,49 +120,12 @@ namespace Selvano.Tests
         [Fact]
         public void ScriptManagerSendsMailThroughTheConfiguredServer()
         {
-            var listener = new TcpListener(IPAddress.Loopback, Core.SmtpPort);
-            listener.Start();
-            Task<string> received = Task.Run(() =>
-            {
-                using (TcpClient connection = listener.AcceptTcpClient())
-                using (var reader = new StreamReader(connection.GetStream()))
-                using (var writer = new StreamWriter(connection.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
-                {
-                    var mail = new StringBuilder();
-                    writer.WriteLine("220 localhost");
-                    for (string line; (line = reader.ReadLine()) != null;)
-                    {
-                        string command = line.ToUpperInvariant();
-                        if (command.StartsWith("DATA"))
-                        {
-                            writer.WriteLine("354 go on");
-                            for (string data; (data = reader.ReadLine()) != ".";)
-                                mail.AppendLine(data);
-                            writer.WriteLine("250 queued");
-                        }
-                        else if (command.StartsWith("QUIT"))
-                        {
-                            writer.WriteLine("221 bye");
-                            break;
-                        }
-                        else
-                            writer.WriteLine("250 ok");
-                    }
-                    return mail.ToString();
-                }
-            });
-            try
-            {
-                Assert.True(ScriptManager.Instance.SendMail("bob@localhost", "Status report", "All is well."));
-                Assert.True(received.Wait(10000));
-                Assert.Contains("Subject: Status report", received.Result);
-                Assert.Contains("All is well.", received.Result);
-                Assert.Contains("service@localhost", received.Result);
-            }
-            finally
-            {
-                listener.Stop();
-            }
+            Task<string> received = Core.ReceiveMail();
+            Assert.True(ScriptManager.Instance.SendMail("bob@localhost", "Status report", "All is well."));
+            Assert.True(received.Wait(10000));
+            Assert.Contains("Subject: Status report", received.Result);
+            Assert.Contains("All is well.", received.Result);
+            Assert.Contains("service@localhost", received.Result);
         }
     }
 }

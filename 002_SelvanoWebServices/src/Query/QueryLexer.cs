@@ -10,7 +10,6 @@ namespace Selvano.WebServices.Query
   /// literals are double-quoted with backslash escapes and keep their quotes. Whitespace is skipped, and
   /// any other character throws like the parser's ReportError.
   /// </summary>
-  [System.CLSCompliant(false)]
   public class QueryLexer : Lexer
   {
     private bool inBrackets;
