@@ -79,6 +79,8 @@ namespace Selvano.Tests
         {
             string workflow = service.CreateObject(session, "PO", "workflow", "stored only", "", new[] { new[] { "definition", Marking } }, "");
             Assert.Equal("Workflow not licensed", Assert.Throws<FaultException<SelvanoException>>(() => service.CreateWorkflowTicket(session, Item(), workflow, "")).Message);
+            string ticket = service.CreateObject(session, "PO", "workflowticket", "stored ticket", "", new[] { new[] { "workflow", workflow.Split('.').Last() } }, "");
+            Assert.Contains("code 4", Assert.Throws<FaultException<SelvanoException>>(() => service.PerformObjectOperation(session, ticket, "trigger", "Parameter=go")).Message);
             // The core offers its stored workflows to the manager; without a licence the callback refuses them.
             Assert.True(WasCoreInterface.InitializeSharedServices());
             Assert.Contains("Invalid workflow id", Assert.Throws<WorkflowException>(() => manager.CreateWorkflowTicket(session, 0, Item(), workflow, "")).Message);
