@@ -613,8 +613,7 @@ static Value Read(std::unique_lock<std::mutex> &lock, const Query &q, const Key 
     return text("");
   }
   if (name == "graph") {
-    int bars = 0;
-    for (auto &entry : g_objects) bars += std::find(entry.second.parents.begin(), entry.second.parents.end(), k) != entry.second.parents.end();
+    int bars = (int)Descendants(k).size();
     lock.unlock();
     void *gauge = nullptr;
     Call("GetGaugeInstance", [&](Callbacks *c, int32_t *r) { return c->v->GetGaugeInstance(c, &gauge, r); });

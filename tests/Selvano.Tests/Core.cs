@@ -25,6 +25,7 @@ namespace Selvano.Tests
         static Core()
         {
             Directory.CreateDirectory(Path.Combine(Folder, "data"));
+            AppDomain.CurrentDomain.DomainUnload += delegate { Directory.Delete(Folder, true); };
             File.WriteAllText(Path.Combine(Folder, "selvano.ini"), string.Join("\n",
                 "[Users]", "alice=secret,3", "bob=pw,1", "script=,3",
                 "[WAS Settings]", "PortalUrl=http://localhost/portal",
