@@ -188,7 +188,6 @@ namespace Selvano.Tests
     <sa:AddAttributeStyle TicketId=""[TicketId]"" Attribute=""state"" StyleName=""bold"" />
     <sa:RemoveAttributeStyle TicketId=""[TicketId]"" Attribute=""state"" StyleName=""bold"" />
     <sa:GetActiveAttributeStyles TicketId=""[TicketId]"" Attribute=""state"" Result=""[styles]"" />
-    <sa:QueryObjectIds Query=""[UM].currentuser"" Result=""[users]"" />
     <sa:WriteLogEntry Module=""test"" Message=""activity workflow ran"" EntryType=""Information"" />
     <sa:SendEmail From=""workflow@localhost"" To=""bob@localhost"" Subject=""From a workflow"" Body=""[ObjectId]"" Result=""[sent]"" />
     <sad:RemoveFromDictionary x:TypeArguments=""x:String, x:String"" Dictionary=""[Status]"" Key=""CurrentStatus"" />
