@@ -875,8 +875,9 @@ EXPORT int32_t iQueryGetResult(DTResult *r, intptr_t query, const WCHAR16 *crite
     for (auto &k : *q.sets[0]) if (g_objects.count(k) || (!k[2] && !k[3] && !k[4])) found.push_back(k);
     Set matched;
     for (auto &k : found) if (Matches(lock, q, k, U8(criteria))) matched.push_back(k);
-    for (auto &order : SplitTop(U8(sortBy), ",")) {
-      std::vector<std::string> words = SplitTop(order, " \t");
+    std::vector<std::string> orders = SplitTop(U8(sortBy), ",");
+    for (auto order = orders.rbegin(); order != orders.rend(); ++order) {  // the first key decides: it sorts last
+      std::vector<std::string> words = SplitTop(*order, " \t");
       bool descending = words.size() > 1 && Lower(words[1]) == "desc";
       std::map<Key, std::string> keys;
       for (auto &k : matched) keys[k] = Read(lock, q, k, words[0]).text;

@@ -127,6 +127,17 @@ namespace Selvano.Tests
         }
 
         [Fact]
+        public void FirstSortKeyDecidesAndLaterKeysBreakItsTies()
+        {
+            string parent = Create("tasks");
+            string one = Create("Task one", parent, new[] { new[] { "Status", "open" } }, "task");
+            string two = Create("Task two", parent, new[] { new[] { "Status", "closed" } }, "task");
+            string three = Create("Task three", parent, new[] { new[] { "Status", "open" } }, "task");
+            Assert.Equal(new[] { two, one, three }, service.QueryObjectIds(session, "[" + parent + "].subobjects", "type=\"task\"", "Status, name", ""));
+            Assert.Equal(new[] { one, three, two }, service.QueryObjectIds(session, "[" + parent + "].subobjects", "type=\"task\"", "Status desc, name", ""));
+        }
+
+        [Fact]
         public void GraphIsAPictureThatGrowsWithSubobjectsAndPortalUrlNamesTheView()
         {
             string id = Create("graph");
