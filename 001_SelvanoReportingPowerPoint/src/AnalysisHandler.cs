@@ -251,7 +251,7 @@ namespace Selvano.Reporting.PowerPoint
 					if ( rn <= lastRow )
 					{
 						// Delete the unused rows if they exist
-						while ( rn-- > firstRow ) tab.DeleteRow( tab.RowsNumber - 1 );
+						while ( rn++ <= lastRow ) tab.DeleteRow( tab.RowsNumber - 1 );
 					}
 				}
 			}

@@ -93,6 +93,35 @@ namespace Selvano.Tests
         }
 
         [Fact]
+        public void AnalysisSlideHoldsTheHeaderAndExactlyTheRowsGiven()
+        {
+            string[] ids = NewSlideshow();
+            // A template whose analysis table has three data rows: the shipped one with its data row copied twice.
+            byte[] shipped = service.GetBinaryData(session, ids[1], "slideshow", "").Content;
+            var pptx = new MemoryStream();
+            pptx.Write(shipped, 0, shipped.Length);
+            using (var deck = PresentationDocument.Open(pptx, true))
+            {
+                A.TableRow row = deck.PresentationPart.SlideParts.SelectMany(part => part.Slide.Descendants<A.TableRow>()).Last();
+                row.InsertAfterSelf((A.TableRow)row.CloneNode(true));
+                row.InsertAfterSelf((A.TableRow)row.CloneNode(true));
+            }
+            string template = service.CreateObject(session, "PO", "powerpointslideshow", "three row template", "", new[] { new[] { "istemplate", "1" } }, "");
+            service.SetBinaryData(session, template, "slideshow", new BinaryData(pptx.ToArray(), "t.ppt", "application/vnd.ms.powerpoint"), "");
+
+            string[] rows = { "Region|Total", "North|1", "South|2", "East|3" };
+            Func<int, string> table = n => "<table><viewname>V</viewname>" + string.Concat(rows.Take(n + 1).Select(r => "<tr><td>" + r.Replace("|", "</td><td>") + "</td></tr>")) + "</table>";
+            generator.AddSlides(service, session, ids[0], template, new[] { table(0), table(1), table(2), table(3) }, new[] { "analysis", "analysis", "analysis", "analysis" }, new[] { "", "", "", "" });
+            generator.AddSlides(service, session, ids[0], ids[1], new[] { table(0), table(1) }, new[] { "analysis", "analysis" }, new[] { "", "" });
+
+            using (var deck = PresentationDocument.Open(new MemoryStream(service.GetBinaryData(session, ids[0], "slideshow", "").Content), false))
+                Assert.Equal(new[] { 0, 1, 2, 3, 0, 1 }.Select(n => string.Join("/", rows.Take(n + 1))),
+                    deck.PresentationPart.Presentation.SlideIdList.Elements<DocumentFormat.OpenXml.Presentation.SlideId>()
+                        .Select(id => ((SlidePart)deck.PresentationPart.GetPartById(id.RelationshipId)).Slide.Descendants<A.TableRow>()
+                            .Select(r => string.Join("|", r.Elements<A.TableCell>().Select(c => c.InnerText)))).Select(r => string.Join("/", r)));
+        }
+
+        [Fact]
         public void RecursiveFlowchartFollowsTheProcessLevels()
         {
             string[] ids = NewSlideshow();
