@@ -75,8 +75,9 @@ namespace Selvano.Utils
     public static class ExceptionHandlers
     {
         /// <summary>
-        /// Runs the function; any exception leaves as FaultException&lt;SelvanoException&gt;. A closure call runs
-        /// inside another catcher, which logs, so only the outermost call logs the failure.
+        /// Runs the function; any exception leaves as FaultException&lt;SelvanoException&gt;. The first catcher that
+        /// meets any other exception logs it, a closure call (inside another catcher) or not; a
+        /// FaultException&lt;SelvanoException&gt; passes on unlogged, so each failure is logged once.
         /// </summary>
         public static T ExceptionCatcher<T>(string name, Func<T> func, bool closure = false)
         {
@@ -90,8 +91,7 @@ namespace Selvano.Utils
             }
             catch (Exception e)
             {
-                if (!closure)
-                    TryLog(name, e);
+                TryLog(name, e);
                 throw SelvanoException.Make(ExceptionSeverity.Error, ExceptionModule.System, e.Message, e.ToString(), e);
             }
         }

@@ -195,6 +195,20 @@ namespace Selvano.Tests
             Assert.Empty(service.QueryObjectIds(session, "[PO].subobjects", "name=\"" + name + "\"", "", ""));
         }
 
+        [Fact]
+        public void UnexpectedErrorIsLoggedOnceAndExpectedFaultsAreNot()
+        {
+            Func<int> entries = () => Core.Log.Split(new[] { "\tExceptionHandlers\t" }, StringSplitOptions.None).Length - 1;
+            int before = entries();
+            string name = "null row " + Guid.NewGuid();
+            Assert.Throws<FaultException<SelvanoException>>(() => Create(name, "", new[] { new[] { "colour", "red" }, null }));
+            Assert.Empty(service.QueryObjectIds(session, "[PO].subobjects", "name=\"" + name + "\"", "", ""));
+            Assert.Equal(before + 1, entries());
+            Assert.Contains("NullReferenceException", Core.Log.Substring(Core.Log.LastIndexOf("\tExceptionHandlers\t")));
+            Assert.Throws<FaultException<SelvanoException>>(() => Core.SignIn("alice", "wrong"));
+            Assert.Equal(before + 1, entries());
+        }
+
         private class Subscriber : IServiceCallback
         {
             public readonly List<ObjectsChangedEvent> Objects = new List<ObjectsChangedEvent>();
