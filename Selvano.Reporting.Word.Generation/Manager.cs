@@ -80,15 +80,25 @@ namespace Selvano.Reporting.Word.Generation.Report
                 document.Write(template.Content, 0, template.Content.Length);
                 using (WordprocessingDocument word = WordprocessingDocument.Open(document, true))
                 {
-                    foreach (Paragraph paragraph in word.MainDocumentPart.Document.Body.Descendants<Paragraph>())
+                    foreach (Paragraph paragraph in word.MainDocumentPart.Document.Body.Descendants<Paragraph>()
+                             .Concat(word.MainDocumentPart.HeaderParts.SelectMany(part => part.Header.Descendants<Paragraph>()))
+                             .Concat(word.MainDocumentPart.FooterParts.SelectMany(part => part.Footer.Descendants<Paragraph>())))
                     {
                         List<Text> texts = paragraph.Descendants<Text>().ToList();
-                        string text = string.Concat(texts.Select(t => t.Text));
-                        string filled = Regex.Replace(text, "<([^<>]+)>", tag => Attribute(templateId, tag.Groups[1].Value));
-                        if (filled == text)
-                            continue;
-                        texts[0].Text = filled;
-                        texts.Skip(1).ToList().ForEach(t => t.Text = "");
+                        var starts = new List<int> { 0 };  // where each text begins in the paragraph, and its end
+                        foreach (Text t in texts)
+                            starts.Add(starts[starts.Count - 1] + t.Text.Length);
+                        // The value goes into the run where its tag begins; the other runs that the tag spans lose
+                        // the tag's text. From the last tag back, so that the offsets of the earlier ones still hold.
+                        foreach (Match tag in Regex.Matches(string.Concat(texts.Select(t => t.Text)), "<([^<>]+)>").Cast<Match>().Reverse())
+                        {
+                            int first = starts.FindIndex(1, end => end > tag.Index) - 1, last = starts.FindIndex(1, end => end >= tag.Index + tag.Length) - 1;
+                            string after = texts[last].Text.Substring(tag.Index + tag.Length - starts[last]);
+                            for (int i = first + 1; i <= last; i++)
+                                texts[i].Text = i == last ? after : "";
+                            string before = texts[first].Text.Substring(0, tag.Index - starts[first]);
+                            texts[first].Text = before + Attribute(templateId, tag.Groups[1].Value) + (first == last ? after : "");
+                        }
                     }
                 }
                 string reportId = service.CreateObject(sessionId, "PO", "wordreport", Attribute(templateId, "name") + " report", templateId,

@@ -23,7 +23,19 @@ namespace Selvano.Tests
         {
             var stream = new MemoryStream();
             using (var word = WordprocessingDocument.Create(stream, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
-                word.AddMainDocumentPart().Document = new Document(new Body(paragraphs.Select(p => new Paragraph(p.Split('|').Select(part => new Run(new Text(part)))))));
+            {
+                // A run written "*text*" is bold; every template has a header and a footer with a tag.
+                MainDocumentPart main = word.AddMainDocumentPart();
+                main.Document = new Document(new Body(paragraphs.Select(p => new Paragraph(p.Split('|').Select(part => part.StartsWith("*")
+                    ? new Run(new RunProperties(new Bold()), new Text(part.Trim('*')) { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve })
+                    : new Run(new Text(part)))))));
+                HeaderPart header = main.AddNewPart<HeaderPart>();
+                header.Header = new Header(new Paragraph(new Run(new Text("Header <name>"))));
+                FooterPart footer = main.AddNewPart<FooterPart>();
+                footer.Footer = new Footer(new Paragraph(new Run(new Text("Footer <owner>"))));
+                main.Document.Body.Append(new SectionProperties(new HeaderReference { Type = HeaderFooterValues.Default, Id = main.GetIdOfPart(header) },
+                    new FooterReference { Type = HeaderFooterValues.Default, Id = main.GetIdOfPart(footer) }));
+            }
             return stream.ToArray();
         }
 
@@ -58,11 +70,19 @@ namespace Selvano.Tests
         [Fact]
         public void ReportPublishedOnceReplacesTheOldOne()
         {
-            string oldReport, template = Template("0", Docx("Report <name>", "Owner: <ow|ner>"), out oldReport);
+            string oldReport, template = Template("0", Docx("Report <name>", "Owner: <ow|ner>", "*Approved by: *|<owner>"), out oldReport);
             Generate(template);
             string report = Assert.Single(Reports(template));
             Assert.NotEqual(oldReport, report);
-            Assert.Equal("Report Budget\nOwner: Alice", Text(service.GetBinaryData(session, report, "report", "").Content));
+            byte[] content = service.GetBinaryData(session, report, "report", "").Content;
+            Assert.Equal("Report Budget\nOwner: Alice\nApproved by: Alice", Text(content));
+            using (var word = WordprocessingDocument.Open(new MemoryStream(content), false))
+            {
+                Assert.Equal("Header Budget", word.MainDocumentPart.HeaderParts.Single().Header.InnerText);
+                Assert.Equal("Footer Alice", word.MainDocumentPart.FooterParts.Single().Footer.InnerText);
+                Assert.Equal(new[] { "Approved by: |bold", "Alice|plain" }, word.MainDocumentPart.Document.Body.Elements<Paragraph>().Last().Elements<Run>()
+                    .Select(run => run.InnerText + "|" + (run.RunProperties?.Bold != null ? "bold" : "plain")));
+            }
             Assert.Equal("UM.0.1", service.GetAttributeAsString(session, report, "publisher", ""));
             Assert.Equal("generated", service.GetAttributeAsString(session, template, "status", ""));
         }
