@@ -58,6 +58,43 @@ namespace Selvano.WebServices.Server
     }
 
     /// <summary>
+    /// Mono's duplex client gives an incoming message to the waiting call only when its action is the request's, and
+    /// Mono's service sends a declared fault with the fault contract's action. This sends the fault with the request's.
+    /// </summary>
+    internal class FaultWithRequestAction : IEndpointBehavior, IErrorHandler
+    {
+        public bool HandleError(Exception error)
+        {
+            // Under Mono, true would end the session.
+            return false;
+        }
+
+        public void ProvideFault(Exception error, MessageVersion version, ref Message fault)
+        {
+            var faultException = error as FaultException;
+            if (faultException != null && OperationContext.Current != null)
+                fault = Message.CreateMessage(version, faultException.CreateMessageFault(), OperationContext.Current.IncomingMessageHeaders.Action);
+        }
+
+        public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
+        {
+            endpointDispatcher.ChannelDispatcher.ErrorHandlers.Add(this);
+        }
+
+        public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection bindingParameters)
+        {
+        }
+
+        public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime)
+        {
+        }
+
+        public void Validate(ServiceEndpoint endpoint)
+        {
+        }
+    }
+
+    /// <summary>
     /// The start: opens the main service (SOAP and REST endpoints) and the duplex service at the addresses of the
     /// .config file, runs until Ctrl+C or the end of input, then closes the registered hosts.
     /// </summary>
@@ -73,7 +110,10 @@ namespace Selvano.WebServices.Server
             foreach (ServiceEndpoint endpoint in main.Description.Endpoints)
                 endpoint.Behaviors.Add(new RequestUriAsVia());
             main.Open();
-            new DuplexServiceFactory().CreateServiceHost("", new Uri[0]).Open();
+            ServiceHostBase duplex = new DuplexServiceFactory().CreateServiceHost("", new Uri[0]);
+            foreach (ServiceEndpoint endpoint in duplex.Description.Endpoints)
+                endpoint.Behaviors.Add(new FaultWithRequestAction());
+            duplex.Open();
         }
 
         public static void Stop()

@@ -1011,8 +1011,8 @@ namespace Selvano.WebServices
 
         internal static void RemoveSubscriber(IServiceCallback callback)
         {
-            if (Subscribers.Contains(callback))
-                Subscribers.Remove(callback);
+            // By reference: a callback proxy need not even equal itself.
+            Subscribers.RemoveAll(subscriber => ReferenceEquals(subscriber, callback));
         }
 
         /// <summary>
@@ -1082,8 +1082,7 @@ namespace Selvano.WebServices
         {
             Log.WriteLogEntryForException("MainService", "HandleCallbackException", e, ErrorCode.Information);
             // Remove from subscribers
-            if (Subscribers.Contains(callback))
-                Subscribers.Remove(callback);
+            RemoveSubscriber(callback);
         }
 
         private static int TriggerEvent(Action<IServiceCallback> action)
@@ -1099,7 +1098,7 @@ namespace Selvano.WebServices
                         if (!(callback is ICommunicationObject) || ((ICommunicationObject)callback).State == CommunicationState.Opened)
                             action(subscriber);
                         else
-                            Subscribers.Remove(subscriber);
+                            RemoveSubscriber(subscriber);
                     }
                     catch (Exception e)
                     {

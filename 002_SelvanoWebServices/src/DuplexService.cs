@@ -15,6 +15,9 @@ namespace Selvano.WebServices
         ConcurrencyMode = ConcurrencyMode.Reentrant)]
     public sealed class DuplexService : CoreService, BaseInterface.IDuplexService
     {
+        /// <summary>The callback that this session subscribed; GetCallbackChannel may give a new proxy on each call.</summary>
+        private readonly BaseInterface.IServiceCallback callback;
+
         protected DuplexService()
         {
             if (OperationContext.Current != null)
@@ -23,7 +26,7 @@ namespace Selvano.WebServices
                 {
                     // GetCallbackChannel throws InvalidCastException when the session's channel
                     // has no callback contract, so only duplex sessions subscribe.
-                    var callback = OperationContext.Current.GetCallbackChannel<BaseInterface.IServiceCallback>();
+                    this.callback = OperationContext.Current.GetCallbackChannel<BaseInterface.IServiceCallback>();
                     AddSubscriber(callback);
                 }
                 catch (InvalidCastException)
@@ -39,23 +42,8 @@ namespace Selvano.WebServices
         {
             Utils.ExceptionHandlers.ExceptionCatcher("DuplexService.LogOff", delegate
                 {
-                    if (OperationContext.Current != null)
-                    {
-                        try
-                        {
-                            var callback = OperationContext.Current.GetCallbackChannel<BaseInterface.IServiceCallback>();
-                            // The Contains check keeps Remove from running for a callback that
-                            // never subscribed.
-                            if (Subscribers.Contains(callback))
-                            {
-                                Subscribers.Remove(callback);
-                            }
-                        }
-                        catch (InvalidCastException)
-                        {
-                            // Cannot get callback channel. Nothing to do.
-                        }
-                    }
+                    // Also when the session's channel is closed and disposing this object logs off.
+                    RemoveSubscriber(this.callback);
                 }, true);
             // Runs after the subscriber is removed, so no notification is sent to a session that
             // is logging off.

@@ -95,6 +95,41 @@ namespace Selvano.Tests
             }
         }
 
+        [Fact]
+        public void DuplexSubscribersThatLogOffOrCloseAreDroppedAndFaultsReachTheCall()
+        {
+            int logged = Core.Log.Length;
+            Events staying = new Events(), leaving = new Events(), closing = new Events();
+            var factories = new[] { staying, leaving, closing }.Select(events => new DuplexChannelFactory<IDuplexService>(new InstanceContext(events),
+                new NetTcpBinding(SecurityMode.None) { SendTimeout = TimeSpan.FromSeconds(20) }, "net.tcp://127.0.0.1:8734/Selvano/duplex")).ToArray();
+            try
+            {
+                IDuplexService stay = factories[0].CreateChannel(), leave = factories[1].CreateChannel(), close = factories[2].CreateChannel();
+                string session = stay.Authenticate("alice", "secret");
+                leave.LogOff(leave.Authenticate("alice", "secret"));
+                close.Authenticate("alice", "secret");
+                factories[2].Close();
+
+                string id = stay.CreateObject(session, "PO", "item", "after log off", "", null, "");
+                ObjectsChangedEvent change;
+                do
+                    Assert.True(staying.Changes.TryTake(out change, 10000), "no event");
+                while (!change.CreatedObjects.Any(o => o.ToString() == id));
+                Thread.Sleep(1000);
+                Assert.DoesNotContain(leaving.Changes, e => e.CreatedObjects.Any(o => o.ToString() == id));
+                Assert.DoesNotContain("HandleCallbackException", Core.Log.Substring(logged));
+
+                Assert.Equal("Authentication failed", Assert.Throws<FaultException<SelvanoException>>(() => stay.Authenticate("alice", "wrong")).Message);
+                Assert.Equal("after log off", stay.GetAttributeAsString(session, id, "name", ""));
+                stay.LogOff(session);
+            }
+            finally
+            {
+                foreach (var factory in factories)
+                    factory.Abort();
+            }
+        }
+
         private static void WaitForLog(string text)
         {
             for (int i = 0; i < 100 && !Core.Log.Contains(text); i++)
