@@ -95,7 +95,9 @@ namespace Selvano.Tests
         [Fact]
         public void AnalysisSlideHoldsTheHeaderAndExactlyTheRowsGiven()
         {
-            string[] ids = NewSlideshow();
+            // Temporary objects, which GetObjectIds does not take for the user's own slideshow or template.
+            string[] ids = { service.CreateObject(session, "PO", "powerpointslideshow", "PowerPoint slideshow", "", new[] { new[] { "istemplate", "0" }, new[] { "istemporary", "1" } }, ""),
+                             generator.GetObjectIds(service, session)[1] };
             // A template whose analysis table has three data rows: the shipped one with its data row copied twice.
             byte[] shipped = service.GetBinaryData(session, ids[1], "slideshow", "").Content;
             var pptx = new MemoryStream();
@@ -106,7 +108,7 @@ namespace Selvano.Tests
                 row.InsertAfterSelf((A.TableRow)row.CloneNode(true));
                 row.InsertAfterSelf((A.TableRow)row.CloneNode(true));
             }
-            string template = service.CreateObject(session, "PO", "powerpointslideshow", "three row template", "", new[] { new[] { "istemplate", "1" } }, "");
+            string template = service.CreateObject(session, "PO", "powerpointslideshow", "three row template", "", new[] { new[] { "istemplate", "1" }, new[] { "istemporary", "1" } }, "");
             service.SetBinaryData(session, template, "slideshow", new BinaryData(pptx.ToArray(), "t.ppt", "application/vnd.ms.powerpoint"), "");
 
             string[] rows = { "Region|Total", "North|1", "South|2", "East|3" };
