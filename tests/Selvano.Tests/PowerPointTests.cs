@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -33,11 +34,17 @@ namespace Selvano.Tests
             byte[] pptx = service.GetBinaryData(session, slideshow, "slideshow", "").Content;
             using (var deck = PresentationDocument.Open(new MemoryStream(pptx), false))
             {
-                var parts = deck.PresentationPart.Presentation.SlideIdList.Elements<DocumentFormat.OpenXml.Presentation.SlideId>()
-                    .Select(id => (SlidePart)deck.PresentationPart.GetPartById(id.RelationshipId)).ToList();
+                var parts = SlideParts(deck).ToList();
                 pictures = parts.Sum(part => part.ImageParts.Count());
                 return parts.Select(part => string.Join("|", part.Slide.Descendants<A.Text>().Select(t => t.Text).Where(t => t.Trim().Length > 0))).ToArray();
             }
+        }
+
+        /// <summary>The deck's slides in their order.</summary>
+        private static IEnumerable<SlidePart> SlideParts(PresentationDocument deck)
+        {
+            return deck.PresentationPart.Presentation.SlideIdList.Elements<DocumentFormat.OpenXml.Presentation.SlideId>()
+                .Select(id => (SlidePart)deck.PresentationPart.GetPartById(id.RelationshipId));
         }
 
         private string[] NewSlideshow()
@@ -118,9 +125,8 @@ namespace Selvano.Tests
 
             using (var deck = PresentationDocument.Open(new MemoryStream(service.GetBinaryData(session, ids[0], "slideshow", "").Content), false))
                 Assert.Equal(new[] { 0, 1, 2, 3, 0, 1 }.Select(n => string.Join("/", rows.Take(n + 1))),
-                    deck.PresentationPart.Presentation.SlideIdList.Elements<DocumentFormat.OpenXml.Presentation.SlideId>()
-                        .Select(id => ((SlidePart)deck.PresentationPart.GetPartById(id.RelationshipId)).Slide.Descendants<A.TableRow>()
-                            .Select(r => string.Join("|", r.Elements<A.TableCell>().Select(c => c.InnerText)))).Select(r => string.Join("/", r)));
+                    SlideParts(deck).Select(part => string.Join("/", part.Slide.Descendants<A.TableRow>()
+                        .Select(r => string.Join("|", r.Elements<A.TableCell>().Select(c => c.InnerText))))));
         }
 
         [Fact]
