@@ -1005,14 +1005,16 @@ namespace Selvano.WebServices
 
         internal static void AddSubscriber(IServiceCallback callback)
         {
-            if (!Subscribers.Contains(callback))
-                Subscribers.Add(callback);
+            lock (Subscribers)
+                if (!Subscribers.Contains(callback))
+                    Subscribers.Add(callback);
         }
 
         internal static void RemoveSubscriber(IServiceCallback callback)
         {
             // By reference: a callback proxy need not even equal itself.
-            Subscribers.RemoveAll(subscriber => ReferenceEquals(subscriber, callback));
+            lock (Subscribers)
+                Subscribers.RemoveAll(subscriber => ReferenceEquals(subscriber, callback));
         }
 
         /// <summary>
@@ -1087,7 +1089,7 @@ namespace Selvano.WebServices
 
         private static int TriggerEvent(Action<IServiceCallback> action)
         {
-            Subscribers.ForEach(delegate(IServiceCallback callback)
+            lock (Subscribers) Subscribers.ForEach(delegate(IServiceCallback callback)
             {
                 ThreadPool.QueueUserWorkItem(delegate(object subscriberObj)
                 {

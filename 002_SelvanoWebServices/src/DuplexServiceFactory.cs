@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.ServiceModel;
 using System.ServiceModel.Activation;
+using System.Threading;
 
 using Selvano.Utils;
 
@@ -29,6 +30,7 @@ namespace Selvano.WebServices
 
     internal void Application_Start(object sender, EventArgs e)
     {
+      Interlocked.Increment(ref Utilities.OpenServiceHosts);
       if (WasCoreInterface.Initialized)
       {
         return;
@@ -139,8 +141,8 @@ namespace Selvano.WebServices
     }
     internal void Application_End(object sender, EventArgs e)
     {
-      // Hosts share the core, so the first host that closes finalizes it for the process.
-      if (!WasCoreInterface.Initialized)
+      // Hosts share the core, so the last host that closes finalizes it for the process.
+      if (Interlocked.Decrement(ref Utilities.OpenServiceHosts) > 0 || !WasCoreInterface.Initialized)
       {
         return;
       }

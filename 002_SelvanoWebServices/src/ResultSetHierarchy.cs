@@ -357,11 +357,11 @@ namespace Selvano.WebServices
 			{
 				var totalDays = br.ReadInt32();
 				var fraction = br.ReadInt32();
-				// One millisecond is 10000 ticks. Here totalDays counts milliseconds and fraction
-				// counts days starting from 1. For example, fraction 1 and totalDays 500 give
+				// One millisecond is 10000 ticks. totalDays counts days starting from 1 and fraction
+				// counts the milliseconds of that day. For example, totalDays 1 and fraction 500 give
 				// 5,000,000 ticks. A result outside the DateTime range throws
 				// ArgumentOutOfRangeException.
-				var dt = TicksSinceTimeStampStart + (10000L * (totalDays + ((fraction - 1) * 24L * 60L * 60 * 1000)));
+				var dt = TicksSinceTimeStampStart + (10000L * (fraction + ((totalDays - 1) * 24L * 60L * 60 * 1000)));
 				value = new DateTime(dt);
 			}
 

@@ -43,19 +43,20 @@ namespace Selvano.WebServices
 
     /// <summary>
     /// Lookup is done once per method slot; a failed lookup leaves an empty Method behind, so later
-    /// calls skip it rather than retry.
+    /// calls skip it rather than retry. The slot is filled only after the lookup, so a concurrent
+    /// call never finds it without its delegate.
     /// </summary>
     private void InvokeScriptMethod(ref Method method, string methodName, params object[] parameters)
     {
       if (method == null)
       {
         // Note, that if this method cannot be preloaded while initializing, this method is disabled permanently.
-        method = new Method();
+        Method found = new Method();
         try
         {
           // Lookup is by the runtime types of the arguments, so a script method with another
           // signature counts as missing.
-          method.Delegate = mainScript.GetStaticMethod(methodName, parameters);
+          found.Delegate = mainScript.GetStaticMethod(methodName, parameters);
         }
         #pragma warning disable EmptyGeneralCatchClause
         catch (System.ApplicationException)
@@ -63,6 +64,7 @@ namespace Selvano.WebServices
           WriteLog(string.Format(CultureInfo.InvariantCulture, "Method \"{0}\" not found in script. Method disabled.", methodName));
         }
         #pragma warning restore EmptyGeneralCatchClause
+        method = found;
       }
 
       if (method.Delegate != null) // Note: This is class object of type Method, that is preloaded above. Or its default null, if method doesn't exist in the script.
@@ -115,8 +117,9 @@ namespace Selvano.WebServices
     public void OnObjectsChangedEvent(ObjectsChangedEvent data)
     {
       // Object events run on the thread pool so the notifying call is not blocked by script code;
-      // attribute events below run on the caller's thread.
-      ThreadPool.QueueUserWorkItem(delegate
+      // attribute events below run on the caller's thread. An exception of the script is logged
+      // there, since nothing else catches it on a pool thread.
+      ExceptionHandlers.QueueWorkItemWithExceptionCatching("ScriptManager.OnObjectsChangedEvent", delegate
         {
           if (data.CreatedObjects != null)
           {

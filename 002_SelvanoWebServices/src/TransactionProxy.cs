@@ -17,19 +17,34 @@ namespace Selvano.WebServices
 
     public TransactionProxy(string sessionId, string options, int triggeringUserId = 0)
     {
-      // The lock is taken before StartTransaction; if that throws, the constructor fails with the
-      // monitor still held and no Dispose call can release it.
+      // The lock is taken before StartTransaction; if that throws, the constructor fails and no
+      // Dispose call follows, so the lock is released here.
       Monitor.Enter(lockObject);
       this.sessionId = sessionId;
       this.options = options;
-      WasCoreInterface.StartTransaction(this.sessionId, triggeringUserId, options);
+      try
+      {
+        WasCoreInterface.StartTransaction(this.sessionId, triggeringUserId, options);
+      }
+      catch
+      {
+        Monitor.Exit(lockObject);
+        throw;
+      }
     }
 
     public void Dispose()
     {
-      // Disposing without Commit rolls back, and after Commit the rollback is a no-op.
-      this.Rollback();
-      Monitor.Exit(lockObject);
+      // Disposing without Commit rolls back, and after Commit the rollback is a no-op. The lock is
+      // released also when the rollback throws.
+      try
+      {
+        this.Rollback();
+      }
+      finally
+      {
+        Monitor.Exit(lockObject);
+      }
     }
 
     public void Commit()

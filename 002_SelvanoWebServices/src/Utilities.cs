@@ -36,25 +36,26 @@ namespace Selvano.WebServices
         private static readonly Object LicenseLock = new Object();
 
         private static object gaugeInstance;
-        private static Type gaugeInstanceInterfaceType;
+        private static volatile Type gaugeInstanceInterfaceType;
         /// <summary>
         /// The second null check inside the lock stops a thread that waited on the lock from
-        /// loading the assembly again after another thread finished.
+        /// loading the assembly again after another thread finished. Both checks read the
+        /// interface type, which is assigned last.
         /// </summary>
         private static void LoadGaugeDLL()
         {
-            if (gaugeInstance == null)
+            if (gaugeInstanceInterfaceType == null)
             {
                 lock (LoadLock)
                 {
-                    if (gaugeInstance == null)
+                    if (gaugeInstanceInterfaceType == null)
                     {
                         var types = new List<Type>();
                         // The gauge load throws on failure, so when this line returns, types holds
                         // exactly one entry, the Gauge.GaugeInterface type.
                         gaugeInstance = LoadDllObject<object>("..\\..\\Web Application Server\\gauge.dll", "Gauge.GaugeControl", /*throwOnFailure:*/true, new string[] { "Gauge.GaugeInterface" }, types);
-                        // gaugeInstance is assigned before this line, so a reader outside the lock
-                        // can see a non-null instance while the interface type is still null.
+                        // Assigned after gaugeInstance, so a reader that sees the type also sees
+                        // the instance.
                         gaugeInstanceInterfaceType = types[0];
                     }
                 }
@@ -104,6 +105,11 @@ namespace Selvano.WebServices
         }
 
         private static IServiceHostRegistration serviceHostRegistrationInstance;
+
+        /// <summary>
+        /// The service hosts of this process that have opened and not yet closed; they share the core.
+        /// </summary>
+        internal static int OpenServiceHosts;
 
         /// <summary>
         /// The Word report manager is required and its load throws on failure. The PowerPoint and

@@ -200,9 +200,7 @@ namespace Selvano.WebServices
          try
          {
             ErrorCode errorCode = (ErrorCode)UnsafeNativeMethods.iQueryInitializeNamedSet(&resultSet, queryHandle, &resultObjectHandle, setName, toBeAssignedTo);
-            // No result is passed here, so a failure raises an exception with an empty message
-            // even if the core wrote one.
-            HandleWasResult(errorCode, null);
+            HandleWasResult(errorCode, resultSet);
          }
          finally
          {
@@ -228,7 +226,7 @@ namespace Selvano.WebServices
          {
             // The enum is passed to the core as its underlying integer value.
             ErrorCode errorCode = (ErrorCode)UnsafeNativeMethods.iQueryExecuteObjectOperation(&resultSet, queryHandle, &resultObjectHandle, Convert.ToInt32(type, CultureInfo.InvariantCulture), target, leftHs, rightHs);
-            HandleWasResult(errorCode, null);
+            HandleWasResult(errorCode, resultSet);
          }
          finally
          {
@@ -259,7 +257,7 @@ namespace Selvano.WebServices
                fixed (byte* objectP = buffer)
                {
                   ErrorCode errorCode = (ErrorCode)UnsafeNativeMethods.iQueryEvaluateFunction(&resultSet, queryHandle, &resultSetHandle, handle, functionSymbol, objectP);
-                  HandleWasResult(errorCode, null);
+                  HandleWasResult(errorCode, resultSet);
                }
             }
          }

@@ -240,5 +240,28 @@ namespace Selvano.Tests
                 WebServiceCore.Instance.RemoveEventSubscriber(subscriber);
             }
         }
+
+        [Fact]
+        public void SubscribersComingAndGoingWhileEventsAreSentStopNoEvent()
+        {
+            var subscribers = Enumerable.Range(0, 200).Select(i => new Subscriber()).ToList();
+            subscribers.ForEach(WebServiceCore.Instance.AddEventSubscriber);
+            bool sending = true;
+            var toggling = new Thread(() => { var extra = new Subscriber(); while (sending) { WebServiceCore.Instance.AddEventSubscriber(extra); WebServiceCore.Instance.RemoveEventSubscriber(extra); } });
+            toggling.Start();
+            try
+            {
+                for (int i = 0; i < 100; i++)
+                    CoreService.TriggerOnObjectsChanged(1, "", ProductId.PO, 0, 0, new int[0], new int[0], new int[0], new int[0]);
+                foreach (var subscriber in subscribers)
+                    subscriber.WaitFor(() => subscriber.Objects.Count == 100);
+            }
+            finally
+            {
+                sending = false;
+                toggling.Join();
+                subscribers.ForEach(WebServiceCore.Instance.RemoveEventSubscriber);
+            }
+        }
     }
 }

@@ -130,6 +130,20 @@ namespace Selvano.Tests
             }
         }
 
+        [Fact]
+        public void AnotherHostThatClosesLeavesTheCoreToTheHostsStillOpen()
+        {
+            IService client = SoapClient();
+            string session = client.Authenticate("alice", "secret");
+            string id = client.CreateObject(session, "PO", "item", "made before", "", null, "");
+            ServiceHostBase other = new MainServiceFactory().CreateServiceHost("", new Uri[0]);
+            other.Description.Endpoints.Clear();
+            ((ServiceHost)other).AddServiceEndpoint(typeof(IService), new BasicHttpBinding(), "http://127.0.0.1:" + Core.FreePort() + "/other");
+            other.Open();
+            other.Close();
+            Assert.Equal("made before", client.GetAttributeAsString(session, id, "name", ""));
+        }
+
         private static void WaitForLog(string text)
         {
             for (int i = 0; i < 100 && !Core.Log.Contains(text); i++)

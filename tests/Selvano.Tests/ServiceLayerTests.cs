@@ -73,7 +73,9 @@ namespace Selvano.Tests
         [Fact]
         public void ResultStreamIsReadAsStringsIdsAndBinaryAndWrittenAsXml()
         {
-            var result = new ResultStream(5, 2).Object("PO.0.12", 2).Atomic("name", "Alpha").Atomic("kind", "");
+            var result = new ResultStream(5, 2).Object("PO.0.12", 3).Atomic("name", "Alpha").Atomic("kind", "").Item(4, "due");
+            result.Writer.Write(738900); // days, 1 = 0001-01-01
+            result.Writer.Write(45000000); // milliseconds of that day
             result.Object("PO.0.13", 1).Item(5, "file");
             result.Writer.Write(3);
             result.Writer.Write(Encoding.ASCII.GetBytes("abc"));
@@ -82,7 +84,7 @@ namespace Selvano.Tests
             var hierarchy = result.Read();
 
             Assert.Equal("Alpha", hierarchy.AsStringResult());
-            Assert.Equal(new[] { "name" }, hierarchy.AsStringDictionaryResult().Keys.ToArray());
+            Assert.Equal(new[] { "name", "due" }, hierarchy.AsStringDictionaryResult().Keys.ToArray());
             Assert.Equal(new[] { "PO.0.12", "PO.0.13" }, hierarchy.AsObjectIdCollectionResult().ToArray());
             Assert.Equal("abc", Encoding.ASCII.GetString(hierarchy.AsBinaryDataResult().Content));
             Assert.Equal("a.bin", hierarchy.AsBinaryDataResult().FileName);
@@ -97,7 +99,7 @@ namespace Selvano.Tests
                 xml.WriteEndDocument();
             }
             Assert.Equal("<ResultSetHierarchy totalResultsReturned=\"2\" totalResults=\"5\" firstIndex=\"0\" maxCount=\"2\">"
-                + "<object id=\"PO.0.12\"><name value=\"Alpha\" /><kind value=\"\" /></object>"
+                + "<object id=\"PO.0.12\"><name value=\"Alpha\" /><kind value=\"\" /><due value=\"2024-01-15T12:30:00\" /></object>"
                 + "<object id=\"PO.0.13\"><file value=\"abc\" /></object></ResultSetHierarchy>",
                 document.ToString(SaveOptions.DisableFormatting));
         }

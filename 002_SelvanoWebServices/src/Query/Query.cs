@@ -625,11 +625,17 @@ namespace Selvano.WebServices.Query
       Root root = new Root(this, query);
 
       PrepareForExecute();
-      root.Execute();
-      ResultSetHierarchy result = WasCoreInterface.QueryGetResultAsXml(wasQueryHandle, criteria, sortBy, attributes);
-      // If Execute or QueryGetResultAsXml throws, QueryFinalize is skipped and the core query
-      // handle stays open.
-      FinalizeExecute();
+      ResultSetHierarchy result;
+      try
+      {
+        root.Execute();
+        result = WasCoreInterface.QueryGetResultAsXml(wasQueryHandle, criteria, sortBy, attributes);
+      }
+      finally
+      {
+        // Also when Execute or QueryGetResultAsXml throws, so the core query handle is released.
+        FinalizeExecute();
+      }
 
       result.RootNodeLabel = "ResultSet";
       return result;
@@ -640,9 +646,16 @@ namespace Selvano.WebServices.Query
       Root root = new Root(this, query);
 
       PrepareForExecute();
-      root.Execute();
-      ResultSetHierarchy result = WasCoreInterface.QueryGetResultAsXml(wasQueryHandle, criteria, sortBy, attributes);
-      FinalizeExecute();
+      ResultSetHierarchy result;
+      try
+      {
+        root.Execute();
+        result = WasCoreInterface.QueryGetResultAsXml(wasQueryHandle, criteria, sortBy, attributes);
+      }
+      finally
+      {
+        FinalizeExecute();
+      }
 
       return result.AsObjectIdCollectionResult();
     }
