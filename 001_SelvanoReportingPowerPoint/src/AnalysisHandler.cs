@@ -225,8 +225,8 @@ namespace Selvano.Reporting.PowerPoint
 						// height, so a single oversized row cannot loop forever.
 						if ( hasHeight && tab.Height > rowHeight )
 						{
-							// Overflow, delete current row
-							tab.DeleteRow( rn );
+							// Overflow, delete current row and the template rows below it
+							while ( tab.RowsNumber > rn ) tab.DeleteRow( tab.RowsNumber - 1 );
 
 							// Create new slide with the remaining rows
 							tab = InitializeTableSlide( slideshow, template, slide, viewName, headers, rowSpan, out rowHeight );

@@ -260,11 +260,12 @@ namespace Selvano.Reporting.PowerPoint
 						slides.Add(slideshow.GetSlideByPosition(i + 1));
 				}
 
-				//get new index
+				//get new index: the slides that stay before the target place, which also holds when
+				//the target slide is itself moved
 				if (targetIdx > 0)
-					targetIdx = slides.IndexOf(slideshow.GetSlideByPosition(targetIdx + 1)) + 1;
+					targetIdx = slides.Count(slide => slide.SlidePosition <= targetIdx + 1);
 				else
-					targetIdx = slides.IndexOf(slideshow.GetSlideByPosition(-targetIdx + 1));
+					targetIdx = slides.Count(slide => slide.SlidePosition < -targetIdx + 1);
 
 				//remove and insert moved slides
 				for (int i = slideList.Length - 1; i >= 0; i--)

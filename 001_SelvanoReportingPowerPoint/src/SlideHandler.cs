@@ -93,11 +93,11 @@ namespace Selvano.Reporting.PowerPoint
 
                     frame.Text = Regex.Replace(frame.Text, tag, txt, RegexOptions.IgnoreCase);
 
-                    // This assumes the text after replacement has at least as many paragraphs and
-                    // portions as before, or the indexing throws.
-                    for (int i = 0; i < oldParas.Count; ++i)
+                    // Setting the text may leave fewer paragraphs and portions than before, so only
+                    // those that remain get their old attributes back.
+                    for (int i = 0; i < oldParas.Count && i < frame.Paragraphs.Count; ++i)
                     {
-                        for (int j = 0; j < oldParas[i].Portions.Count; ++j)
+                        for (int j = 0; j < oldParas[i].Portions.Count && j < frame.Paragraphs[i].Portions.Count; ++j)
                         {
                             CopyPortionAttributes(oldParas[i].Portions[j], frame.Paragraphs[i].Portions[j]);
                         }

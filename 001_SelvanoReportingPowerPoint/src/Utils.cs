@@ -491,8 +491,8 @@ namespace Selvano.Reporting.PowerPoint
 				// The Presentation is locked while rendering so calls sharing the instance do not
 				// render at once
 				lock (slideshow)
-					slideshow.GetSlideByPosition(slideIdx + 1).GetThumbnail(1, 1)
-					         .Save(stream, ImageFormat.Png);
+					using (var thumbnail = slideshow.GetSlideByPosition(slideIdx + 1).GetThumbnail(1, 1))
+						thumbnail.Save(stream, ImageFormat.Png);
 			}
 			catch (Exception x)
 			{

@@ -114,19 +114,29 @@ namespace Selvano.Tests
                 A.TableRow row = deck.PresentationPart.SlideParts.SelectMany(part => part.Slide.Descendants<A.TableRow>()).Last();
                 row.InsertAfterSelf((A.TableRow)row.CloneNode(true));
                 row.InsertAfterSelf((A.TableRow)row.CloneNode(true));
+                // The title's tag follows a bold run in the same paragraph.
+                A.Run title = deck.PresentationPart.SlideParts.SelectMany(part => part.Slide.Descendants<A.Run>()).Single(run => run.Text.Text == "<viewname>");
+                title.InsertBeforeSelf(new A.Run(new A.RunProperties { Bold = true }, new A.Text("View: ")));
             }
             string template = service.CreateObject(session, "PO", "powerpointslideshow", "three row template", "", new[] { new[] { "istemplate", "1" }, new[] { "istemporary", "1" } }, "");
             service.SetBinaryData(session, template, "slideshow", new BinaryData(pptx.ToArray(), "t.ppt", "application/vnd.ms.powerpoint"), "");
 
-            string[] rows = { "Region|Total", "North|1", "South|2", "East|3" };
-            Func<int, string> table = n => "<table><viewname>V</viewname>" + string.Concat(rows.Take(n + 1).Select(r => "<tr><td>" + r.Replace("|", "</td><td>") + "</td></tr>")) + "</table>";
-            generator.AddSlides(service, session, ids[0], template, new[] { table(0), table(1), table(2), table(3) }, new[] { "analysis", "analysis", "analysis", "analysis" }, new[] { "", "", "", "" });
-            generator.AddSlides(service, session, ids[0], ids[1], new[] { table(0), table(1) }, new[] { "analysis", "analysis" }, new[] { "", "" });
+            // The second row of the last table is too tall to share a slide with the first, and so is the third with the second.
+            string[] rows = { "Region|Total", "North|1", "South|2", "East|3" }, tall = { "Region|Total", "North|1", "Tall|" + string.Join("\n", Enumerable.Repeat("x", 120)), "East|3" };
+            Func<string[], int, string> table = (given, n) => "<table><viewname>V</viewname>" + string.Concat(given.Take(n + 1).Select(r => "<tr><td>" + r.Replace("|", "</td><td>") + "</td></tr>")) + "</table>";
+            generator.AddSlides(service, session, ids[0], template, new[] { table(rows, 0), table(rows, 1), table(rows, 2), table(rows, 3), table(tall, 3) },
+                new[] { "analysis", "analysis", "analysis", "analysis", "analysis" }, new[] { "", "", "", "", "" });
+            generator.AddSlides(service, session, ids[0], ids[1], new[] { table(rows, 0), table(rows, 1) }, new[] { "analysis", "analysis" }, new[] { "", "" });
 
             using (var deck = PresentationDocument.Open(new MemoryStream(service.GetBinaryData(session, ids[0], "slideshow", "").Content), false))
-                Assert.Equal(new[] { 0, 1, 2, 3, 0, 1 }.Select(n => string.Join("/", rows.Take(n + 1))),
+            {
+                Assert.Equal(new[] { 0, 1, 2, 3 }.Select(n => string.Join("/", rows.Take(n + 1)))
+                    .Concat(new[] { 1, 2, 3 }.Select(n => tall[0] + "/" + tall[n].Replace("\n", ""))).Concat(new[] { 0, 1 }.Select(n => string.Join("/", rows.Take(n + 1)))),
                     SlideParts(deck).Select(part => string.Join("/", part.Slide.Descendants<A.TableRow>()
                         .Select(r => string.Join("|", r.Elements<A.TableCell>().Select(c => c.InnerText))))));
+                Assert.Equal(Enumerable.Repeat("View: V", 7).Concat(new[] { "V", "V" }),
+                    SlideParts(deck).Select(part => string.Concat(part.Slide.Descendants<A.Text>().Where(t => !t.Ancestors<A.Table>().Any()).Select(t => t.Text))));
+            }
         }
 
         [Fact]
@@ -155,6 +165,10 @@ namespace Selvano.Tests
             generator.MoveSlides(service, session, ids[0], new[] { 3 }, 0);
             Assert.Equal(new[] { "four", "one", "two", "three" }, Slides(ids[0], out pictures));
             generator.MoveSlides(service, session, ids[0], new[] { 0 }, 2);
+            Assert.Equal(new[] { "one", "two", "four", "three" }, Slides(ids[0], out pictures));
+            // Onto a place that is itself moved: the slides stay where they are.
+            generator.MoveSlides(service, session, ids[0], new[] { 0 }, 0);
+            generator.MoveSlides(service, session, ids[0], new[] { 1, 2 }, 2);
             Assert.Equal(new[] { "one", "two", "four", "three" }, Slides(ids[0], out pictures));
             generator.RemoveSlides(service, session, ids[0], new[] { 1, 2 });
             Assert.Equal(new[] { "one", "three" }, Slides(ids[0], out pictures));
