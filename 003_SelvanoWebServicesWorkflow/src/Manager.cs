@@ -19,8 +19,8 @@ namespace Selvano.WebServices.Workflow {
         }
 
         private void TriggerWorkflowsForObject(int triggeringUserId, string objectId, string triggerParameter, string origin = "", bool deleteAfterProcessing = false) {
-            // This is the cache's live collection, read without its lock, so the cache must not
-            // change while it is iterated.
+            // A copy of the cache's tickets for the object, so the cache may change while it is
+            // iterated.
             var tickets = TicketCache.GetTicketsForObject(objectId);
             if (tickets == null) return;
             foreach (var ticket in tickets) {

@@ -50,9 +50,9 @@ namespace Selvano.WebServices.Workflow {
             lock (this) {
                 ICollection<Ticket> tickets;
                 ticketsByObjectId.TryGetValue(objectId, out tickets);
-                // Gives back the internal collection itself, so callers that enumerate it outside
-                // the lock can overlap with Add or Remove.
-                return tickets;
+                // Gives back a copy, so callers that enumerate it outside the lock don't overlap
+                // with Add or Remove.
+                return tickets == null ? null : tickets.ToList();
             }
         }
 

@@ -124,6 +124,34 @@ namespace Selvano.Tests
         }
 
         [Fact]
+        public void TicketsLoadedWhileAnObjectsTicketsAreTriggeredStopNoEvent()
+        {
+            // Tickets of a workflow that is not loaded: triggering them does nothing but go through them.
+            const int target = 987654, first = 800000;
+            for (int id = first; id < first + 2000; id++)
+                manager.OnWorkflowTicketLoaded(id, 999999, "PO.0." + target, "", "");
+            int logged = Core.Log.Length;
+            bool loading = true;
+            var loader = new Thread(() => { while (loading) { manager.OnWorkflowTicketLoaded(first + 2000, 999999, "PO.0." + target, "", ""); manager.OnWorkflowTicketUnloaded(first + 2000); } });
+            loader.Start();
+            try
+            {
+                for (int i = 0; i < 20; i++)
+                    ((IServiceCallback)manager).OnObjectsChangedEvent(new Selvano.WebServices.BaseInterface.Events.ObjectsChangedEvent(1, "", ProductId.PO, 0, 0, null, null, new[] { target }, null));
+                Func<string, int> count = text => Core.Log.Substring(logged).Split(new[] { text }, StringSplitOptions.None).Length - 1;
+                WaitFor(() => count("Manager.HandleObjectsChangedEvent\tExited") + count("Manager.OnObjectsChangedEvent") >= 20);
+                Assert.Equal(0, count("Manager.OnObjectsChangedEvent"));
+            }
+            finally
+            {
+                loading = false;
+                loader.Join();
+                for (int id = first; id <= first + 2000; id++)
+                    manager.OnWorkflowTicketUnloaded(id);
+            }
+        }
+
+        [Fact]
         public void StylesForAttributesAreKeptInTheTicketsTargetSettings()
         {
             string ticket = manager.CreateWorkflowTicket(session, 0, Item(), Workflow(""), "");
