@@ -140,7 +140,8 @@ namespace Selvano.Tests
             other.Description.Endpoints.Clear();
             ((ServiceHost)other).AddServiceEndpoint(typeof(IService), new BasicHttpBinding(), "http://127.0.0.1:" + Core.FreePort() + "/other");
             other.Open();
-            other.Close();
+            // Mono may wait out the whole close timeout for the listener.
+            other.Close(TimeSpan.FromSeconds(1));
             Assert.Equal("made before", client.GetAttributeAsString(session, id, "name", ""));
         }
 
