@@ -276,7 +276,7 @@ namespace Selvano.WebServices
                 {
                     WebOperationContext.Current.OutgoingResponse.ContentType = mimeType;
                     if (download)
-                        WebOperationContext.Current.OutgoingResponse.Headers.Add("Content-Disposition: attachment; filename=selvano.ppt");
+                        WebOperationContext.Current.OutgoingResponse.Headers.Add("Content-Disposition: attachment; filename=selvano.pptx");
                 }
                 return ms;
             });
