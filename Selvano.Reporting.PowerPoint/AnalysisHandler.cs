@@ -122,9 +122,9 @@ namespace Selvano.Reporting.PowerPoint
 
 				// The number of cells in the first row sets both the header count and the column
 				// count.
-				int rowSpan = data.Element( "table" ).Elements( "tr" ).First().Elements( "td" ).Count();
+				int colAmount = data.Element( "table" ).Elements( "tr" ).First().Elements( "td" ).Count();
 
-                string[] headers = new string[rowSpan];
+                string[] headers = new string[colAmount];
 
 				int k = 0;
                 DebugLog("Handling slides for session " + sessionId + ", slideshow " + slideshow + ", template " + template + 
@@ -143,10 +143,8 @@ namespace Selvano.Reporting.PowerPoint
 
 				foreach ( Slide slide in Slides )
 				{
-					int rowHeight;
-					// rowHeight receives the template table's original height, not a height per
-					// row.
-					var tab = InitializeTableSlide( slideshow, template, slide, viewName, headers, rowSpan, out rowHeight );
+					int origHeight;
+					var tab = InitializeTableSlide( slideshow, template, slide, viewName, headers, colAmount, out origHeight );
 
 					if ( tab == null )
 						continue;
@@ -223,13 +221,13 @@ namespace Selvano.Reporting.PowerPoint
 
 						// The first row on each slide is always kept, even if it alone exceeds the
 						// height, so a single oversized row cannot loop forever.
-						if ( hasHeight && tab.Height > rowHeight )
+						if ( hasHeight && tab.Height > origHeight )
 						{
 							// Overflow, delete current row and the template rows below it
 							while ( tab.RowsNumber > rn ) tab.DeleteRow( tab.RowsNumber - 1 );
 
 							// Create new slide with the remaining rows
-							tab = InitializeTableSlide( slideshow, template, slide, viewName, headers, rowSpan, out rowHeight );
+							tab = InitializeTableSlide( slideshow, template, slide, viewName, headers, colAmount, out origHeight );
 
 							// rn restarts at 1 because row 0 of the new table holds the headers.
 							rowNum = firstRow;
