@@ -18,11 +18,11 @@ namespace Selvano.WebServices
 		/// </summary>
 		private readonly Stack<GenericElement> elementStack;
 		/// <summary>
-		/// While writingRequiredAttribute is true, nothing is pushed for the attribute. The value
+		/// While writingHardCodedAttribute is true, nothing is pushed for the attribute. The value
 		/// goes straight onto the current element, and WriteEndAttribute must not pop.
 		/// </summary>
 		private string writingAttribute;
-		private bool writingRequiredAttribute;
+		private bool writingHardCodedAttribute;
 
 		/// <summary>
 		/// Constructor.
@@ -96,8 +96,8 @@ namespace Selvano.WebServices
 			writingAttribute = name;
 			// Attributes that the element type declares as hard-coded are stored on the element
 			// itself, so no child node is created for them.
-			writingRequiredAttribute = parent.IsHardCodedAttribute(name);
-			if (!writingRequiredAttribute)
+			writingHardCodedAttribute = parent.IsHardCodedAttribute(name);
+			if (!writingHardCodedAttribute)
 			{
 				// Under a ResultObject, an ordinary attribute becomes a named Property child
 				// rather than an attribute.
@@ -123,7 +123,7 @@ namespace Selvano.WebServices
 		public override void WriteValue(int value)
 		{
 			var curItem = elementStack.Peek();
-			if (writingRequiredAttribute)
+			if (writingHardCodedAttribute)
 			{
 				curItem.SetHardCodedAttribute(writingAttribute, value);
 			}
@@ -144,7 +144,7 @@ namespace Selvano.WebServices
 		public override void WriteValue(double value)
 		{
 			var curItem = elementStack.Peek();
-			if (writingRequiredAttribute)
+			if (writingHardCodedAttribute)
 			{
 				curItem.SetHardCodedAttribute(writingAttribute, value);
 			}
@@ -163,7 +163,7 @@ namespace Selvano.WebServices
 		public override void WriteValue(DateTime value)
 		{
 			var curItem = elementStack.Peek();
-			if (writingRequiredAttribute)
+			if (writingHardCodedAttribute)
 			{
 				curItem.SetHardCodedAttribute(writingAttribute, value);
 			}
@@ -184,7 +184,7 @@ namespace Selvano.WebServices
 		public override void WriteString(string value)
 		{
 			var curItem = elementStack.Peek();
-			if (writingRequiredAttribute)
+			if (writingHardCodedAttribute)
 			{
 				curItem.SetHardCodedAttribute(writingAttribute, value);
 			}
@@ -203,10 +203,10 @@ namespace Selvano.WebServices
 		{
 			// Pop only when WriteStartAttribute pushed a node. Otherwise clear the flag so that
 			// the next WriteValue targets a node again.
-			if (writingRequiredAttribute)
+			if (writingHardCodedAttribute)
 			{
 				writingAttribute = string.Empty;
-				writingRequiredAttribute = false;
+				writingHardCodedAttribute = false;
 			}
 			else
 			{

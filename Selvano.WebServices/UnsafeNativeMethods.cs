@@ -24,7 +24,7 @@ namespace Selvano.WebServices
         unsafe int OnObjectsChanged(
             int viUserId,
             [MarshalAs(UnmanagedType.LPWStr)]
-            string vxcOtigin,
+            string vxcOrigin,
             int viProductId,
             int viModelId,
             int viSubModelId,
