@@ -822,7 +822,7 @@ namespace Selvano.WebServices
                     // Get session ID with validated windows credentials
                     string accessLevel = Query.Manager.GetAttributeAsString(this.wasSessionId, "UM", "AccessLevel", "EnumAsNumber=1");
                     int accessLevelNumber;
-                    if (Int32.TryParse(accessLevel, out accessLevelNumber) && accessLevelNumber >= 2)
+                    if (Int32.TryParse(accessLevel, out accessLevelNumber) && accessLevelNumber >= (int)AccessLevel.Modify)
                     {
                         Log.WriteLogEntry("MainService", String.Format("Transferring authentication from session: {0} to logon: {1}", this.wasSessionId, logOnName), ErrorCode.Information);
                         // Close and dispose current WAS session
@@ -892,7 +892,7 @@ namespace Selvano.WebServices
                     // Windows mapped account => get new session ID with mapped account
                     string accessLevel = Query.Manager.GetAttributeAsString(this.wasSessionId, "UM", "AccessLevel", "EnumAsNumber=1");
                     int accessLevelNumber;
-                    if (Int32.TryParse(accessLevel, out accessLevelNumber) && accessLevelNumber >= 2)
+                    if (Int32.TryParse(accessLevel, out accessLevelNumber) && accessLevelNumber >= (int)AccessLevel.Modify)
                     {
                         Log.WriteLogEntry("CoreService.AuthenticateAndCheckLicense", String.Format("Transferring authentication from session: {0} to logon: {1}", this.wasSessionId, logOnName), ErrorCode.Information);
                         // Close and dispose current WAS session
@@ -1108,7 +1108,7 @@ namespace Selvano.WebServices
                     }
                 }, callback);
             });
-            return 0;
+            return (int)ErrorCode.NoError;
         }
 
         internal static int TriggerOnObjectsChanged(int userId, string origin, ProductId productId, int modelId, int subModelId, int[] createdObjectTypeIds, int[] createdObjectIds, int[] changedObjectIds, int[] deletedObjectIds)

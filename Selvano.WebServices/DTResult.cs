@@ -72,7 +72,7 @@ namespace Selvano.WebServices
             // The struct is pinned so that native code receives a stable pointer to this instance.
             fixed (DTResult* me = &this)
             {
-                if (UnsafeNativeMethods.iFreeResult_Unsafe(me) != 0)
+                if ((ErrorCode)UnsafeNativeMethods.iFreeResult_Unsafe(me) != ErrorCode.NoError)
                     throw SelvanoException.Make(ExceptionSeverity.Critical, ExceptionModule.WasCore, "Error in freeing external resources.");
 
             }
