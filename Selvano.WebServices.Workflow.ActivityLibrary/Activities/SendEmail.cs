@@ -1,7 +1,6 @@
 using System.Activities;
 using System.ComponentModel;
 using System.Net.Mail;
-using System.Collections.Specialized;
 
 using Selvano.WebServices.Workflow.ActivityLibrary.Designers;
 using Selvano.WebServices.BaseInterface;
@@ -48,7 +47,7 @@ namespace Selvano.WebServices.Workflow.ActivityLibrary.Activities
             // The optional reply-to, copy and blind-copy values are passed as given, including
             // null. The fixed true and null trailing arguments are not exposed to workflows.
             bool ret = service.SendEmail(From.Get(context), ReplyTo.Get(context), To.Get(context), 
-                ToCc.Get(context), ToBcc.Get(context), Subject.Get(context), Body.Get(context), true, (StringDictionary)null);
+                ToCc.Get(context), ToBcc.Get(context), Subject.Get(context), Body.Get(context), true, null);
 
             Result.Set(context, ret);
         }
