@@ -1,5 +1,5 @@
 // Stand-in for Aspose.Slides, which can't be used here: only the legacy API members that the PowerPoint
-// generator (001) calls, over an in-memory model of slides, shapes, text, tables, pictures and notes. Decks are
+// generator calls, over an in-memory model of slides, shapes, text, tables, pictures and notes. Decks are
 // loaded from and saved as PPTX through DocumentFormat.OpenXml; GetThumbnail draws a slide's text, tables and
 // pictures with System.Drawing on white (a plain renderer). The licence is always refused.
 // Geometry is in the legacy master units, 576 per inch (1587.5 EMU); font heights are in points.

@@ -1,5 +1,5 @@
 // Stand-in for System.Activities (Windows Workflow Foundation 4), which Mono does not have: the surface that the
-// workflow manager (003) and its activities (004) call, and a small runtime for it. Argument values live in the
+// workflow manager and its activities call, and a small runtime for it. Argument values live in the
 // run's environment, not in the activity objects, so one loaded tree serves many runs; unset arguments are filled
 // before an activity runs; the root's inputs are checked; Out and InOut arguments come back from the run; an
 // activity's exception leaves the run unchanged; and DataContext sees the variables and root arguments in scope.

@@ -17,7 +17,7 @@ namespace Selvano.Tests
 {
     /// <summary>
     /// Workflows: refused through the service and the core without a licence; behind that check, the workflow
-    /// manager that the service loaded runs stored definitions for its tickets, with the activities of 004.
+    /// manager that the service loaded runs stored definitions for its tickets, with the activities of its activity library.
     /// </summary>
     public class WorkflowTests
     {
