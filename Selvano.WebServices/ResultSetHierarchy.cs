@@ -361,7 +361,7 @@ namespace Selvano.WebServices
 				// counts the milliseconds of that day. For example, totalDays 1 and fraction 500 give
 				// 5,000,000 ticks. A result outside the DateTime range throws
 				// ArgumentOutOfRangeException.
-				var dt = TicksSinceTimeStampStart + (10000L * (fraction + ((totalDays - 1) * 24L * 60L * 60 * 1000)));
+				var dt = TicksSinceTimeStampStart + (TimeSpan.TicksPerMillisecond * (fraction + ((totalDays - 1) * 24L * 60L * 60 * 1000)));
 				value = new DateTime(dt);
 			}
 
